@@ -1,0 +1,14 @@
+namespace BarcodeScanning
+{
+    public class MachineParameters
+    {
+        private  bool _isConnection;
+
+        public  bool isConnection
+        {
+            get { return this._isConnection; }
+            set { this._isConnection = value; }
+        }
+
+    }
+}
