@@ -44,6 +44,7 @@ namespace BarcodeScanning.Common
                                 wr1.Write(content);
                             }
                         }
+                        blnResult = true;
                     }
                     catch
                     {
