@@ -55,9 +55,9 @@ namespace DeviceOpcNetEx
 
         public bool ConnectRemoteServer(Server<Channel<Group<Item>>> server)
         {
-            if (server == null || !File.Exists(AppDomain.CurrentDomain.BaseDirectory + server.ServerName))
+            if (server == null || !File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, server.ServerName)))
                 return false;
-            tagFile = AppDomain.CurrentDomain.BaseDirectory + server.ServerName;
+            tagFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, server.ServerName);
             if (server.DefaultGroupUpdateRate > 0)
                 updateRate = server.DefaultGroupUpdateRate;
             fileSeen = true;
@@ -111,13 +111,21 @@ namespace DeviceOpcNetEx
         }
 
         /// <summary>
-        /// The PLC's memory: every line of the tag file, or null when the file is missing.
+        /// The PLC's memory: every line of the tag file, or null when the file is missing or held.
         /// </summary>
         internal string[] ReadLines()
         {
             lock (fileLock)
             {
-                return tagFile != null && File.Exists(tagFile) ? File.ReadAllLines(tagFile) : null;
+                try
+                {
+                    return tagFile != null && File.Exists(tagFile) ? File.ReadAllLines(tagFile) : null;
+                }
+                catch (IOException)
+                {
+                    // Held by another writer: read again next time.
+                    return null;
+                }
             }
         }
 
@@ -149,7 +157,11 @@ namespace DeviceOpcNetEx
                     };
                 }
                 if (lines.Length > 0)
-                    File.WriteAllLines(tagFile, lines);
+                {
+                    // Written aside and renamed over the file, so no reader sees it half written.
+                    File.WriteAllLines(tagFile + ".tmp", lines);
+                    File.Replace(tagFile + ".tmp", tagFile, null);
+                }
                 return results;
             }
         }
@@ -213,7 +225,19 @@ namespace DeviceOpcNetEx
 
         public void AsyncWrite(Item[] items, int transactionId)
         {
-            ThreadPool.QueueUserWorkItem(state => AsyncWriteComplete?.Invoke(server.Write(DeviceGroup, items), transactionId));
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                // A tag file that another writer holds fails the whole write: no results.
+                Item[] results = null;
+                try
+                {
+                    results = server.Write(DeviceGroup, items);
+                }
+                catch (IOException)
+                {
+                }
+                AsyncWriteComplete?.Invoke(results, transactionId);
+            });
         }
     }
 }
