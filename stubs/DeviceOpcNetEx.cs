@@ -55,9 +55,10 @@ namespace DeviceOpcNetEx
 
         public bool ConnectRemoteServer(Server<Channel<Group<Item>>> server)
         {
-            if (server == null || !File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, server.ServerName)))
+            string file = server == null ? null : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, server.ServerName);
+            if (file == null || !File.Exists(file))
                 return false;
-            tagFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, server.ServerName);
+            tagFile = file;
             if (server.DefaultGroupUpdateRate > 0)
                 updateRate = server.DefaultGroupUpdateRate;
             fileSeen = true;

@@ -140,16 +140,20 @@ namespace BarcodeScanning.Tests
         [Fact]
         public void AHeartbeatMarksTheLinkUpAndThreeSecondsWithoutOneMarkItDown()
         {
-            WaitFor(() => LogText("System", "Connection_").Contains("OPC连接断线"));
+            // The heartbeat comes right after a timeout, so the countdown's next timeout is 3 s away.
             int before = LogText("System", "Connection_").Length;
+            WaitFor(() => LogText("System", "Connection_").Substring(before).Contains("OPC连接断线"));
+            before = LogText("System", "Connection_").Length;
             SetTag("PLC.System.Heartbeat", DateTime.Now.Ticks.ToString());
             WaitFor(() => LogText("System", "Connection_").Substring(before).Contains("OPC 连接状态改变:True"));
 
+            // The start test's stopped service may still count down into the same log: only this
+            // service's monitor, which is up, can log the change to False.
             Stopwatch watch = Stopwatch.StartNew();
             before = LogText("System", "Connection_").Length;
-            WaitFor(() => LogText("System", "Connection_").Substring(before).Contains("OPC连接断线"));
+            WaitFor(() => LogText("System", "Connection_").Substring(before).Contains("OPC 连接状态改变:False"));
             Assert.InRange(watch.ElapsedMilliseconds, 2500, 4000);
-            Assert.Contains("OPC 连接状态改变:False", LogText("System", "Connection_").Substring(before));
+            WaitFor(() => LogText("System", "Connection_").Substring(before).Split(new[] { "OPC 连接状态改变:False" }, StringSplitOptions.None)[1].Contains("OPC连接断线"));
         }
 
         [Fact]

@@ -40,7 +40,7 @@ namespace BarcodeScanning.Tests
                 {
                     return false;
                 }
-            });
+            }, 30000);
         }
 
         public void Dispose()
@@ -72,10 +72,7 @@ namespace BarcodeScanning.Tests
         {
             DateTime now = DateTime.Now;
             string path = Dir + "Log/" + folder + "/" + now.ToString("yyyyMM") + "/" + name + now.ToString("yyyy-MM-dd") + ".log";
-            if (!File.Exists(path))
-                return "";
-            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                return reader.ReadToEnd();
+            return File.Exists(path) ? Retry(() => File.ReadAllText(path)) : "";
         }
 
         static string TagFile => Path.Combine(Dir, "PLCTags.txt");
@@ -103,7 +100,7 @@ namespace BarcodeScanning.Tests
         }
 
         /// <summary>
-        /// The service writes the tag file too; a file it holds is tried again.
+        /// The service writes the tag file and the logs too; a file it holds is tried again.
         /// </summary>
         static T Retry<T>(Func<T> action)
         {
