@@ -49,6 +49,7 @@ namespace BarcodeScanning
         private bool isConnectionState = false;  
         //OPC-扫描旗标写入
         private bool isBarcodeCodeScanning = true; 
+        private object lockBarcodeCodeScanning = new object();
         /// <summary>
         /// This list is static and appended to on every construction. Lookups by name take the
         /// first match.
@@ -192,8 +193,8 @@ namespace BarcodeScanning
                 // Every child of an OPCServer node is treated as a channel and has its Attributes
                 // indexed without a name check. Comment nodes have null Attributes, so they are
                 // dropped at read time.
-                XmlReader xReader = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + "\\OPCDeviceSettings.xml", xmlReaderSettings);
-                xDoc.Load(xReader);
+                using (XmlReader xReader = XmlReader.Create(AppDomain.CurrentDomain.BaseDirectory + "\\OPCDeviceSettings.xml", xmlReaderSettings))
+                    xDoc.Load(xReader);
                 XmlElement xRoot = xDoc.DocumentElement;
                 XmlNodeList servernode = xRoot.GetElementsByTagName("OPCServer");
                 xDoc = null;
@@ -660,12 +661,16 @@ namespace BarcodeScanning
                 // This acts as a one-at-a-time gate. A write requested while another is pending is
                 // logged and discarded, not queued, and that includes a timer reset that fires
                 // during a pending write.
-                if(!isBarcodeCodeScanning)
+                lock (lockBarcodeCodeScanning)
                 {
-                    ArrayList alist = new ArrayList();
-                    alist.Add("获写入扫描旗标过程中........");
-                    Log.GetIns().WriteReadmeLog(alist, Log.LogType.System, "Barcode");
-                    return;
+                    if(!isBarcodeCodeScanning)
+                    {
+                        ArrayList alist = new ArrayList();
+                        alist.Add("获写入扫描旗标过程中........");
+                        Log.GetIns().WriteReadmeLog(alist, Log.LogType.System, "Barcode");
+                        return;
+                    }
+                    isBarcodeCodeScanning = false;
                 }
                 // The write runs on a worker thread, so the WCF call returns before the PLC write
                 // is started or confirmed.
@@ -731,10 +736,9 @@ namespace BarcodeScanning
                             ArrayList alist = new ArrayList();
                             alist.Add(string.Format("开始写入扫描旗标{0}", strText));
                             Log.GetIns().WriteReadmeLog(alist, Log.LogType.System, "Barcode");
-                            // The flag is cleared just before AsyncWrite. It is set back in the
+                            // The flag was cleared at the gate. It is set back in the
                             // completion handler or in the catch blocks, so a write that throws
                             // does not leave the gate closed.
-                            isBarcodeCodeScanning = false;
                             IOPCGroupBarcodeCodeScanning.AsyncWrite(items, trHandle);
                             ArrayList alist1 = new ArrayList();
                             alist1.Add(string.Format("写入扫描旗标{0}结束", strText));
@@ -859,7 +863,6 @@ namespace BarcodeScanning
                 ArrayList alist = new ArrayList();
                 alist.Add("扫描旗标倒计时开始 Scan");
                 Log.GetIns().WriteReadmeLog(alist, Log.LogType.System, "Barcode");
-                ScanBarcodeOKTimer.Close();
                 // Stop then Start restarts the countdown from the full interval, so a new scan
                 // extends the reset instead of adding a second one.
                 ScanBarcodeOKTimer.Stop();
@@ -878,7 +881,6 @@ namespace BarcodeScanning
             try
             {
 
-                ScanBarcodeOKTimer.Close();
                 // AutoReset defaults to true, so stopping here makes the reset fire only once per
                 // countdown.
                 ScanBarcodeOKTimer.Stop();
@@ -909,7 +911,6 @@ namespace BarcodeScanning
                 ArrayList alist = new ArrayList();
                 alist.Add("扫描桶号倒计时开始 Bucket");
                 Log.GetIns().WriteReadmeLog(alist, Log.LogType.System, "Barcode");
-                BucketNOTimer.Close();
                 BucketNOTimer.Stop();
                 BucketNOTimer.Start();
             }
@@ -922,7 +923,6 @@ namespace BarcodeScanning
         {
             try
             {
-                BucketNOTimer.Close();
                 // AutoReset defaults to true, so stopping here makes the bucket reset fire only
                 // once per countdown.
                 BucketNOTimer.Stop();
