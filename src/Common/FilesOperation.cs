@@ -16,7 +16,7 @@ namespace BarcodeScanning.Common
     /// </summary>
     public class FilesOperation
     {
-        private object lockHelper = new object();
+        private static object lockHelper = new object();
 
         /// <summary>
         /// 保存文件
