@@ -18,7 +18,12 @@ fi
 
 # PostgreSQL stands in for SQL Server: role, database, schema and ISNULL.
 version=$(ls /etc/postgresql | sort -n | tail -1)
-pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
+# A copied disk can hold a dead server's pid and socket lock files, which a live PID makes look in use.
+if ! pg_isready -q; then
+    pgrep -x postgres >/dev/null || rm -f /var/run/postgresql/.s.PGSQL.* "/var/lib/postgresql/$version/main/postmaster.pid"
+    pg_ctlcluster "$version" main start || true
+fi
+for _ in $(seq 30); do pg_isready -q && break; sleep 1; done
 psql_admin() { su postgres -c "psql -tAc \"$1\""; }
 [ "$(psql_admin "select 1 from pg_roles where rolname = 'barcode'")" = 1 ] || psql_admin "create role barcode login password 'barcode'"
 [ "$(psql_admin "select 1 from pg_database where datname = 'barcodescanning'")" = 1 ] || psql_admin "create database barcodescanning owner barcode"
