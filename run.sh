@@ -18,9 +18,9 @@ fi
 
 # PostgreSQL stands in for SQL Server: role, database, schema and ISNULL.
 version=$(ls /etc/postgresql | sort -n | tail -1)
-# A copied disk can hold a dead server's pid and socket lock files, which a live PID makes look in use.
+# A copied disk or a killed, unreaped server can leave its pid and socket lock files, which that PID makes look in use.
 if ! pg_isready -q; then
-    pgrep -x postgres >/dev/null || rm -f /var/run/postgresql/.s.PGSQL.* "/var/lib/postgresql/$version/main/postmaster.pid"
+    pgrep -x -r D,R,S,T,I postgres >/dev/null || rm -f /var/run/postgresql/.s.PGSQL.* "/var/lib/postgresql/$version/main/postmaster.pid"
     pg_ctlcluster "$version" main start || true
 fi
 for _ in $(seq 30); do pg_isready -q && break; sleep 1; done
