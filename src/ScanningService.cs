@@ -39,7 +39,7 @@ namespace BarcodeScanning
         private System.Timers.Timer BucketNOTimer;
         private IOPCGroup IOPCGroupPLCConnectionState;
         private IOPCGroup IOPCGroupSystemState;
-        private Dountdown DountdownSystemState;
+        private Countdown CountdownSystemState;
         private Group<Item> OPCSystemGroup;
         private IMonitorDevice IMonitorDeviceSystemState;
 
@@ -465,9 +465,9 @@ namespace BarcodeScanning
                 OPCSystemGroup = (from n in IDeviceChannel.ListItems where n.Name == "SystemState" select n).FirstOrDefault();
                 // The countdown and monitor are created before the SystemState group subscribes,
                 // because SystemDataChangeHandler uses both as soon as values arrive.
-                DountdownSystemState = new Dountdown(3);
-                DountdownSystemState.TimeElapsedComplete += new DeviceServiceEx.NetWork.ReceiveEvent.DountdownEventArgs(DountdownSystemState_TimeElapsedComplete);
-                DountdownSystemState.Start();
+                CountdownSystemState = new Countdown(3);
+                CountdownSystemState.TimeElapsedComplete += new DeviceServiceEx.NetWork.ReceiveEvent.CountdownEventArgs(CountdownSystemState_TimeElapsedComplete);
+                CountdownSystemState.Start();
                 IMonitorDeviceSystemState = IOPCServer.CreateMonitor("SystemState");
                 IMonitorDeviceSystemState.DeviceActionComplete += new DeviceServiceEx.NetWork.ReceiveEvent.DeviceActionEventArgs(IMonitorDeviceSystemState_DeviceActionComplete);
                 IOPCGroupSystemState = IOPCServer.CreateGroup(OPCSystemGroup, SystemDataChangeHandler);
@@ -499,7 +499,7 @@ namespace BarcodeScanning
                                     // countdown. If no heartbeat arrives before the countdown
                                     // completes, the link is marked down.
                                     IMonitorDeviceSystemState.DeviceValue = true;
-                                    DountdownSystemState.Start();
+                                    CountdownSystemState.Start();
                                 }
                                 break;
                         }
@@ -553,7 +553,7 @@ namespace BarcodeScanning
         /// <summary>
         /// 协议沟通倒计时完成
         /// </summary>
-        private void DountdownSystemState_TimeElapsedComplete(object[] ActionEventArgs)
+        private void CountdownSystemState_TimeElapsedComplete(object[] ActionEventArgs)
         {
             try
             {
@@ -563,7 +563,7 @@ namespace BarcodeScanning
                 Log.GetIns().WriteReadmeLog(alist, Log.LogType.System, "Connection");
                 // The countdown is restarted after a timeout, so the down state is logged again on
                 // every interval until a heartbeat returns.
-                DountdownSystemState.Start();
+                CountdownSystemState.Start();
             }
             catch (Exception ex)
             {

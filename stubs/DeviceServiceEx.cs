@@ -58,7 +58,7 @@ namespace DeviceServiceEx.Device
 
 namespace DeviceServiceEx.NetWork.ReceiveEvent
 {
-    public delegate void DountdownEventArgs(object[] ActionEventArgs);
+    public delegate void CountdownEventArgs(object[] ActionEventArgs);
 
     public delegate void DeviceActionEventArgs(object ActionEventArgs);
 }
@@ -69,14 +69,14 @@ namespace DeviceServiceEx.Handshake
     /// Countdown: Start starts it, or starts it again from the full time when it is running. When
     /// the time runs out it raises TimeElapsedComplete once.
     /// </summary>
-    public class Dountdown
+    public class Countdown
     {
         private readonly int seconds;
         private readonly Timer timer;
 
-        public event DountdownEventArgs TimeElapsedComplete;
+        public event CountdownEventArgs TimeElapsedComplete;
 
-        public Dountdown(int seconds)
+        public Countdown(int seconds)
         {
             this.seconds = seconds;
             timer = new Timer(state => TimeElapsedComplete?.Invoke(new object[] { this.seconds }));
