@@ -263,7 +263,7 @@ namespace BarcodeScanning
 
                             if (sconfig != null)
                             {
-                                channelconfig.ListItems.Add((Group<Item>)groupconfig);
+                                channelconfig.ListItems.Add(groupconfig);
                             }
                             XmlNodeList items = ((XmlElement)item).ChildNodes;
                             Item itemconfig = null;
@@ -773,10 +773,10 @@ namespace BarcodeScanning
                 // The busy flag must be reopened before any retry below, or
                 // BarcodeCodeScanningWrite would drop the retry it is asked to send.
                 isBarcodeCodeScanning = true;
-                int trha = 0;
-                // If the handle is not numeric, trha stays 0 and the combined "Scan Bucket" branch
-                // handles it.
-                int.TryParse(requestHandle.ToString(), out trha);
+                int trHandle = 0;
+                // If the handle is not numeric, trHandle stays 0 and the combined "Scan Bucket"
+                // branch handles it.
+                int.TryParse(requestHandle.ToString(), out trHandle);
                 // A null result array or any item with ResultID false counts as a failed write.
                 // Success needs every item to succeed.
                 if (ItemValues != null && ItemValues.Where(v => v.ResultID == false).Count() == 0)
@@ -785,13 +785,13 @@ namespace BarcodeScanning
                     ArrayList alist1 = new ArrayList();
                     alist1.Add("写入扫描旗标成功");
                     Log.GetIns().WriteReadmeLog(alist1, Log.LogType.System, "Barcode");
-                    if (trha == IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID + 1)
+                    if (trHandle == IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID + 1)
                     {
                         ArrayList alist = new ArrayList();
                         alist.Add("桶号复位成功  Bucket");
                         Log.GetIns().WriteReadmeLog(alist, Log.LogType.System, "Barcode");
                     }
-                    else if (trha == IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID + 2)
+                    else if (trHandle == IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID + 2)
                     {
                         ArrayList alist = new ArrayList();
                         alist.Add("扫描完成旗标复位成功 Scan");
@@ -814,7 +814,7 @@ namespace BarcodeScanning
                     ArrayList alist = new ArrayList();
                     alist.Add("写入扫描旗标失败");
                     Log.GetIns().WriteReadmeLog(alist, Log.LogType.System, "Barcode");
-                    if (trha == IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID + 1)
+                    if (trHandle == IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID + 1)
                     {
                         //写桶号失败重写
                         Dictionary<string, int> dicValue = new Dictionary<string, int>();
@@ -824,7 +824,7 @@ namespace BarcodeScanning
                         BarcodeCodeScanningWrite(dicValue);
 
                     }
-                    else if (trha == IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID + 2)
+                    else if (trHandle == IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID + 2)
                     {
                         //写扫描OK失败，重写设置为0
                         Dictionary<string, int> dicValue = new Dictionary<string, int>();
@@ -840,7 +840,7 @@ namespace BarcodeScanning
                         dicValue.Add("BarcodeScanningOK", 1);
                         // This reverses the +10 encoding used when the combined write was issued,
                         // so the same bucket number is written again.
-                        dicValue.Add("BucketNo", trha - 10 - IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID);
+                        dicValue.Add("BucketNo", trHandle - 10 - IOPCGroupBarcodeCodeScanning.DeviceGroup.TransactionID);
                         BarcodeCodeScanningWrite(dicValue);
 
                     }

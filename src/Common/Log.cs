@@ -170,7 +170,7 @@ namespace BarcodeScanning.Common
                 sbMsg.AppendFormat("{0} Ect：{1}", strTime, logType);
                 sbMsg.AppendLine();
 
-                sbMsg.AppendFormat("{0} {1}", strTime, ex.Message.ToString());
+                sbMsg.AppendFormat("{0} {1}", strTime, ex.Message);
                 sbMsg.AppendLine();
                 sbMsg.AppendFormat("{0} {1}", strTime, ex.Source);
                 sbMsg.AppendLine();
